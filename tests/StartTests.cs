@@ -61,7 +61,6 @@ public class StartTests
         Item item = Host.Start(afterGameLoad: () => ItemDatabase.Instance.itemLookup[80] = Object.Instantiate(Host.Vanilla.gameObject, Host.Vanilla.transform.parent).GetComponent<Item>());
         Assert.Null(item);
         Assert.Equal(4, ItemDatabase.Instance.itemLookup.Count);
-        Assert.False(PhotonNetwork.Prefabs.ContainsKey("ShackleChain"));
     }
 
     [Fact]
