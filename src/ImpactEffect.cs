@@ -40,7 +40,7 @@ internal static class ImpactEffect
             // below throws if one still survives.
             foreach (var component in copy.GetComponentsInChildren<Component>(true))
                 if (component != null && !Allowed.Contains(component.GetType())) { stripped.Add(component.GetType().FullName); UnityEngine.Object.DestroyImmediate(component); }
-            if (copy.GetComponentsInChildren<Component>(true).Any(@as => @as != null && !Allowed.Contains(@as.GetType())))
+            if (copy.GetComponentsInChildren<Component>(true).Any(component => component != null && !Allowed.Contains(component.GetType())))
                 throw new InvalidOperationException("Could not strip all non-cosmetic components.");
             foreach (var sfx in copy.GetComponentsInChildren<SFX_PlayOneShot>(true))
             {
@@ -58,7 +58,7 @@ internal static class ImpactEffect
                 effect.explosionOrb = Copy(effect.explosionOrb);
             }
             // Makes every copy remove itself after 10 s.
-            if (copy.GetComponent<DestroyAfterTime>() == null) (copy.AddComponent<DestroyAfterTime>()).time = 10f;
+            if (copy.GetComponent<DestroyAfterTime>() == null) copy.AddComponent<DestroyAfterTime>().time = 10f;
             visiting.Remove(original);
             return copy;
         }
