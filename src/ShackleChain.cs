@@ -23,6 +23,6 @@ public sealed class ShackleChain : MonoBehaviour
         var view = GetComponent<PhotonView>();
         // Only the owner sends. RpcTarget.All includes the sender, so the owner also plays through
         // the RPC.
-        if (view != null && view.IsMine) view.RPC("ShackleImpactV1", RpcTarget.All, (object)position);
+        if (view != null && view.IsMine) view.RPC("ShackleImpactV1", RpcTarget.All, position);
     }
 }
