@@ -43,7 +43,7 @@ public class ShotTests
     {
         Host.Start();
         ShackleChain Fresh() => PhotonNetwork.Instantiate("ShackleChain", Vector3.zero, Quaternion.identity).GetComponent<ShackleChain>();
-        Fresh().ShackleImpactV1(Anchor, new PhotonMessageInfo { Sender = new Player(2) });
+        Fresh().ShackleImpactV1(Anchor, new PhotonMessageInfo { Sender = new Player() });
         Plugin.Impact.Value = false;
         Fresh().SendImpact(Anchor);
         Plugin.Impact.Value = true;

@@ -10,12 +10,8 @@ using Object = UnityEngine.Object;
 
 namespace Photon.Realtime
 {
-    public sealed class Player
-    {
-        public int ActorNumber { get; }
-
-        public Player(int actorNumber) { ActorNumber = actorNumber; }
-    }
+    /// <summary>A player is told apart from another by reference.</summary>
+    public sealed class Player { }
 }
 
 namespace Photon.Pun
@@ -23,7 +19,7 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         public static bool InRoom, IsMasterClient;
-        public static Player LocalPlayer = new(1);
+        public static Player LocalPlayer = new();
 
         /// <summary>Network prefabs by name: the game registers its own, PEAKLib those of mods.</summary>
         public static readonly Dictionary<string, GameObject> Prefabs = new();
